@@ -67,7 +67,7 @@ public static class EngineHost
             }
             if (grant == null)
             {
-                using var activator = new OnlineActivator(config, null);
+                using var activator = new OnlineLicenseClient(config, null);
                 OnlineLicenseState? state = null;
                 try { state = OnlineLicenseStore.Read(); } catch { }
                 var refreshable = false;
@@ -96,7 +96,7 @@ public static class EngineHost
                     state = OnlineLicenseStore.Read();
                 }
                 var nonce = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16));
-                var envelope = await activator.PostPackageAsync(package, machineCode, state!.RefreshToken, nonce, token);
+                var envelope = await activator.PostPackageAsync(package, state!.RefreshToken, machineCode, nonce, token);
                 grant = GrantVerifier.ParseLicense(envelope, LicensePublicKey, machineCode, config.ServiceId, package, nonce, DateTimeOffset.UtcNow);
                 cached = new EngineCachedGrant { Envelope = envelope, Nonce = nonce, LastSeenUtc = DateTimeOffset.UtcNow };
             }

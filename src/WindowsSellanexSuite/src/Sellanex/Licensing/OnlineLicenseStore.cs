@@ -1,5 +1,6 @@
 namespace Sellanex;
 using Sellanex.Licensing;
+using Grants;
 
 public static class OnlineLicenseStore
 {
