@@ -1,7 +1,6 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Web.Script.Serialization;
 using Grants;
 using Localization;
@@ -122,18 +121,13 @@ public class RuleTests
 
     static EnginePackage Package() => new() { Schema = 1, EngineId = EnginePackage.Id, Version = EnginePackage.Release, Platform = "osx-arm64", PackageSha256 = new string('a', 64), PlainSha256 = new string('b', 64), Bytes = 100 };
 
-    static string Grant(EnginePackage package, string nonce, DateTimeOffset from, DateTimeOffset until, string privateXml)
+    static string Grant(EnginePackage package, string nonce, DateTimeOffset from, DateTimeOffset until, string privateXml) => SignJson(new Dictionary<string, string>
     {
-        var claims = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new Dictionary<string, string>
-        {
-            ["Kind"] = "engine-grant", ["Issuer"] = "weltarex-licence-service", ["ServiceId"] = ServiceId, ["Machine"] = Machine,
-            ["EngineId"] = package.EngineId, ["Version"] = package.Version, ["Platform"] = package.Platform, ["PackageSha256"] = package.PackageSha256,
-            ["PlainSha256"] = package.PlainSha256, ["Nonce"] = nonce, ["IssuedUtc"] = from.ToString("O"), ["ExpiresUtc"] = until.ToString("O"),
-            ["Key"] = Convert.ToBase64String(new byte[32])
-        }));
-        using var rsa = RSA.Create(); rsa.FromXmlString(privateXml);
-        return $"{{\"Payload\":\"{Convert.ToBase64String(claims)}\",\"Signature\":\"{Convert.ToBase64String(rsa.SignData(claims, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))}\"}}";
-    }
+        ["Kind"] = "engine-grant", ["Issuer"] = "weltarex-licence-service", ["ServiceId"] = ServiceId, ["Machine"] = Machine,
+        ["EngineId"] = package.EngineId, ["Version"] = package.Version, ["Platform"] = package.Platform, ["PackageSha256"] = package.PackageSha256,
+        ["PlainSha256"] = package.PlainSha256, ["Nonce"] = nonce, ["IssuedUtc"] = from.ToString("O"), ["ExpiresUtc"] = until.ToString("O"),
+        ["Key"] = Convert.ToBase64String(new byte[32])
+    }, privateXml);
 
     [Fact]
     public void GrantVerifierChecksEnvelope()
