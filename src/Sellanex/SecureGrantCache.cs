@@ -136,7 +136,7 @@ internal sealed class SecureGrantCache
         {
             data = null;
             using var query = new KeychainQuery(service);
-            query.SetReferenceValue("r_Data", Cf("kSecReturnData")); query.SetReferenceValue("m_Limit", Key("kSecMatchLimitOne"));
+            query.SetReferenceValue("kSecReturnData", Cf("kCFBooleanTrue")); query.SetReferenceValue("kSecMatchLimit", Key("kSecMatchLimitOne"));
             nint result = nint.Zero;
             try
             {
@@ -160,11 +160,11 @@ internal sealed class SecureGrantCache
                 Marshal.Copy(state, 0, CFDataGetMutableBytePtr(data), state.Length);
                 add = CFDictionaryCreateMutable(nint.Zero, 0, nint.Zero, nint.Zero);
                 if (add == nint.Zero) return false;
-                CFDictionarySetValue(add, Key("v_Data"), data);
+                CFDictionarySetValue(add, Key("kSecValueData"), data);
                 var status = SecItemUpdate(query.queryHandle, add);
                 if (status == 0) return true;
                 if (status != -25300) return false;
-                query.SetReferenceValue("v_Data", data);
+                query.SetReferenceValue("kSecValueData", data);
                 return SecItemAdd(query.queryHandle, nint.Zero) == 0;
             }
             finally
@@ -190,11 +190,11 @@ internal sealed class SecureGrantCache
                 if (queryHandle == nint.Zero) throw new CryptographicException();
                 try
                 {
-                    SetReferenceValue("class", Key("kSecClass"));
-                    SetStringValue("acct", RecoveryService);
-                    SetStringValue("svce", service);
-                    SetReferenceValue("accessibility", Cf("kSecAttrAccessibleAfterFirstUnlockThisDeviceOnly"));
-                    SetReferenceValue("synchronizable", Key("kSecAttrSynchronizableNo"));
+                    SetReferenceValue("kSecClass", Key("kSecClassGenericPassword"));
+                    SetStringValue("kSecAttrAccount", RecoveryService);
+                    SetStringValue("kSecAttrService", service);
+                    SetReferenceValue("kSecAttrAccessible", Key("kSecAttrAccessibleAfterFirstUnlockThisDeviceOnly"));
+                    SetReferenceValue("kSecAttrSynchronizable", Cf("kCFBooleanFalse"));
                 }
                 catch { Dispose(); throw; }
             }
