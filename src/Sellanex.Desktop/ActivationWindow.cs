@@ -16,7 +16,7 @@ public sealed class ActivationWindow : Window
     private readonly IClassicDesktopStyleApplicationLifetime _lifetime;
     private readonly TextBox _machineBox;
     private readonly TextBox _codeBox;
-    private readonly TextBox _requestBox;
+    private readonly TextBox _licenseBox;
     private readonly TextBlock _status;
     private readonly StackPanel _activationPanel;
     private readonly Button _continueButton;
@@ -32,8 +32,8 @@ public sealed class ActivationWindow : Window
         MinHeight = 450;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         _machineBox = new TextBox { Name = "MachineCodeBox", IsReadOnly = true, Text = Strings.Reading, FontSize = 11 };
-        _codeBox = new TextBox { Watermark = Strings.LicensePlaceholder };
-        _requestBox = new TextBox { Watermark = Strings.ActivationRequestPlaceholder, AcceptsReturn = true, Height = 100, MaxLength = 200000, TextWrapping = TextWrapping.Wrap };
+        _codeBox = new TextBox { Watermark = Strings.ActivationCodePlaceholder };
+        _licenseBox = new TextBox { Watermark = Strings.LicenseTextPlaceholder, AcceptsReturn = true, Height = 100, MaxLength = 200000, TextWrapping = TextWrapping.Wrap };
         _status = new TextBlock { Text = Strings.ActivationAutomaticHint, TextWrapping = TextWrapping.Wrap, MinHeight = 40, Foreground = StudioVisual.Muted };
         _activationPanel = new StackPanel { Spacing = 12, IsEnabled = false };
         _continueButton = new Button { Name = "ContinueButton", Content = Strings.Continue, Padding = new Thickness(15, 9) };
@@ -45,20 +45,20 @@ public sealed class ActivationWindow : Window
         _continueButton.Classes.Add("primary");
         _continueButton.Click += OnActivateClicked;
         _activationPanel.Children.Add(_continueButton);
-        var requestPanel = new StackPanel { Spacing = 9 };
-        requestPanel.Children.Add(new TextBlock { Text = Strings.ActivationManualHint, TextWrapping = TextWrapping.Wrap, Foreground = StudioVisual.Muted });
-        requestPanel.Children.Add(StudioVisual.Label(Strings.ActivationRequest, 11));
-        requestPanel.Children.Add(_machineBox);
-        requestPanel.Children.Add(StudioVisual.Label(Strings.ActivationPasteArea));
-        requestPanel.Children.Add(_requestBox);
-        requestPanel.Children.Add(StudioVisual.Row(
-            Button(Strings.SendToWeltarex, () => InstallAsync(_requestBox.Text), true),
-            Button(Strings.CopyRequest, ImportRequestAsync)));
+        var manualPanel = new StackPanel { Spacing = 9 };
+        manualPanel.Children.Add(new TextBlock { Text = Strings.ActivationManualHint, TextWrapping = TextWrapping.Wrap, Foreground = StudioVisual.Muted });
+        manualPanel.Children.Add(StudioVisual.Label(Strings.MachineCode, 11));
+        manualPanel.Children.Add(_machineBox);
+        manualPanel.Children.Add(StudioVisual.Label(Strings.ActivationPasteArea));
+        manualPanel.Children.Add(_licenseBox);
+        manualPanel.Children.Add(StudioVisual.Row(
+            Button(Strings.InstallLicense, () => InstallAsync(_licenseBox.Text), true),
+            Button(Strings.OpenLicenseFile, ImportLicenseAsync)));
         _activationPanel.Children.Add(new Expander
         {
             Name = "ManualActivationExpander",
             Header = Strings.ManualActivation,
-            Content = requestPanel,
+            Content = manualPanel,
             HorizontalAlignment = HorizontalAlignment.Stretch
         });
         root.Children.Add(_activationPanel);
@@ -86,7 +86,7 @@ public sealed class ActivationWindow : Window
         b.Click += async (_, _) =>
         {
             try { await action(); }
-            catch (Exception ex) { _status.Text = ex is FormatException ? Strings.RequestInvalid : ex.Message; }
+            catch (Exception ex) { _status.Text = ex is FormatException ? Strings.LicenseTextInvalid : ex.Message; }
         };
         return b;
     }
@@ -121,18 +121,17 @@ public sealed class ActivationWindow : Window
         finally { _activationPanel.IsEnabled = true; }
     }
 
-    private async Task ImportRequestAsync()
+    private async Task ImportLicenseAsync()
     {
         var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
-            Title = Strings.ChooseRequestFile,
+            Title = Strings.ChooseLicenseFile,
             AllowMultiple = false,
-            FileTypeFilter = new[] { new FilePickerFileType(Strings.WeltarexRequest) { Patterns = new[] { "*.kalinreq", "*.txt" } } }
+            FileTypeFilter = new[] { new FilePickerFileType(Strings.WeltarexLicense) { Patterns = new[] { "*.kalinreq", "*.txt" } } }
         });
         var path = files.FirstOrDefault()?.TryGetLocalPath();
         if (path is null) return;
-        string request = await File.ReadAllTextAsync(path);
-        await InstallAsync(request);
+        await InstallAsync(await File.ReadAllTextAsync(path));
     }
 
     private async Task CheckAccessAsync()

@@ -42,7 +42,7 @@ public class JobTests
     public void OnlineActivationNeedsAConfiguredService()
     {
         var window = Open();
-        Find<TextBox>(window, b => b.Watermark == Strings.LicensePlaceholder).Text = "ABCD-EFGH-IJKL-MNOP";
+        Find<TextBox>(window, b => b.Watermark == Strings.ActivationCodePlaceholder).Text = "ABCD-EFGH-IJKL-MNOP";
         Click(Find<Button>(window, b => b.Name == "ContinueButton"));
         Until(StatusIs(window, StringTable.R()));
     }
@@ -58,9 +58,9 @@ public class JobTests
     public void ManualInstallationRefusesABrokenLicence()
     {
         var window = Open();
-        Find<TextBox>(window, b => b.Watermark == Strings.ActivationRequestPlaceholder).Text = "SELLANEX-LIC-V1.%%%";
-        Click(ButtonOf(window, Strings.SendToWeltarex));
-        Until(StatusIs(window, Strings.RequestInvalid));
+        Find<TextBox>(window, b => b.Watermark == Strings.LicenseTextPlaceholder).Text = "SELLANEX-LIC-V1.%%%";
+        Click(ButtonOf(window, Strings.InstallLicense));
+        Until(StatusIs(window, Strings.LicenseTextInvalid));
     }
 
     [AvaloniaFact]
