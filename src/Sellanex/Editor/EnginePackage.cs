@@ -25,8 +25,7 @@ public sealed class EnginePackage
                   Platform != platform || !HashValid(PackageSha256) || !HashValid(PlainSha256);
         if (!bad)
         {
-            long size = Bytes;
-            bad = size <= 36 || size > MaximumBytes;
+            bad = Bytes <= 36 || Bytes > MaximumBytes;
         }
         if (bad) throw new InvalidDataException(Localization.StringTable.c());
     }
