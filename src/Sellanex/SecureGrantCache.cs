@@ -109,7 +109,7 @@ internal sealed class SecureGrantCache
 
     static class KeychainInterop
     {
-        const string RecoveryService = "example.license-host.sellanex.engine-grant.v1";
+        const string KeychainAccount = "example.license-host.sellanex.engine-grant.v1";
         static readonly nint Security = NativeLibrary.Load("/System/Library/Frameworks/Security.framework/Security");
         static readonly nint CoreFoundation = NativeLibrary.Load("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation");
 
@@ -191,7 +191,7 @@ internal sealed class SecureGrantCache
                 try
                 {
                     SetReferenceValue("kSecClass", Key("kSecClassGenericPassword"));
-                    SetStringValue("kSecAttrAccount", RecoveryService);
+                    SetStringValue("kSecAttrAccount", KeychainAccount);
                     SetStringValue("kSecAttrService", service);
                     SetReferenceValue("kSecAttrAccessible", Key("kSecAttrAccessibleAfterFirstUnlockThisDeviceOnly"));
                     SetReferenceValue("kSecAttrSynchronizable", Cf("kCFBooleanFalse"));
